@@ -97,7 +97,7 @@ namespace CustomPaintings
         {
             aspect = 0f;
             Layout();
-            Plugin.Log.LogWarning("Custom Paintings could not show " + Path +
+            Plugin.Log.LogWarning("Could not show " + Path +
                 "; the painting keeps its own art.");
         }
 

@@ -39,7 +39,7 @@ namespace CustomPaintings
             }
             else
             {
-                Plugin.Log.LogWarning("Custom Paintings kept the pictures of the save as they were, " +
+                Plugin.Log.LogWarning("Kept the pictures of the save as they were, " +
                     "since it could not read them (" + Plugin.Store.Problem + ")");
             }
         }
@@ -54,7 +54,7 @@ namespace CustomPaintings
             __instance.modData.TryGetValue(PictureStore.Key, out saved);
             if (!Plugin.Store.Load(saved))
             {
-                Plugin.Log.LogWarning("Custom Paintings could not read the pictures of the save: " +
+                Plugin.Log.LogWarning("Could not read the pictures of the save: " +
                     Plugin.Store.Problem);
             }
             foreach (PaintingPicture picture in UnityEngine.Object.FindObjectsOfType<PaintingPicture>())

@@ -78,6 +78,10 @@ namespace Host
                 case "save": Saves.SaveGame(); break;
                 case "load": Saves.LoadGame(); break;
                 case "show": Show(); break;
+                case "set":
+                    string[] setting = argument.Split(new[] { '=' }, 2);
+                    Plugin.Config.Find(setting[0].Trim()).SetSerializedValue(setting[1].Trim());
+                    break;
                 default: Console.WriteLine("unknown command: " + line); break;
             }
             Frames.Run(frames);
