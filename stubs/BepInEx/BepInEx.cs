@@ -70,7 +70,7 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        T value;
+        internal T value;
 
         public T Value
         {
@@ -83,11 +83,11 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void Load(string text) => value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+        internal static T Parse(string text) => (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
 
         internal override string Serialized => Convert.ToString(value, CultureInfo.InvariantCulture);
 
-        public override void SetSerializedValue(string text) => Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+        public override void SetSerializedValue(string text) => Value = Parse(text);
     }
 
     // Settings as "Key = value" lines under [Section] headings, each after its description
@@ -112,11 +112,10 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            ConfigEntry<T> entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, File = this };
-            entry.Load(Convert.ToString(defaultValue, CultureInfo.InvariantCulture));
+            ConfigEntry<T> entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, File = this, value = defaultValue };
             if (saved.TryGetValue(section + "/" + key, out string text))
             {
-                try { entry.Load(text); }
+                try { entry.value = ConfigEntry<T>.Parse(text); }
                 catch (FormatException) { }
             }
             entries.Add(entry);
