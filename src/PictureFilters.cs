@@ -40,13 +40,13 @@ internal static class PictureFilters {
     /// </summary>
     private static byte[] Pixelate(byte[] rgb, int width, int height, float amount, out int outWidth, out int outHeight) {
         int blocks = PixelBlocks(amount);
-        int long_axis = Math.Max(width, height);
-        if (blocks >= long_axis) {
+        int longAxis = Math.Max(width, height);
+        if (blocks >= longAxis) {
             outWidth = width; outHeight = height;
             return rgb;
         }
-        outWidth = Math.Max(1, (int)Math.Round((double)width * blocks / long_axis));
-        outHeight = Math.Max(1, (int)Math.Round((double)height * blocks / long_axis));
+        outWidth = Math.Max(1, (int)Math.Round((double)width * blocks / longAxis));
+        outHeight = Math.Max(1, (int)Math.Round((double)height * blocks / longAxis));
         byte[] result = new byte[outWidth * outHeight * 3];
         for (int ty = 0; ty < outHeight; ty++) {
             // Integer division gives consecutive spans with no gaps: 500 rows into 16 puts rows
@@ -84,11 +84,11 @@ internal static class PictureFilters {
         // An extra zero row and column mean any rectangle x0..x1, y0..y1 sums as T[y1+1][x1+1] −
         // T[y0][x1+1] − T[y1+1][x0] + T[y0][x0], with no edge checks.
         int stride = width + 1;
-        int[] integrals = new int[stride * (height + 1)];
-        int[] integralR = new int[integrals.Length], integralG = new int[integrals.Length], integralB = new int[integrals.Length];
+        int[] integralLum = new int[stride * (height + 1)];
+        int[] integralR = new int[integralLum.Length], integralG = new int[integralLum.Length], integralB = new int[integralLum.Length];
         // Squared luminance needs long: one pixel adds up to 65025, and a 1024×1024 total would
         // pass the int range.
-        long[] integralV = new long[integrals.Length];
+        long[] integralV = new long[integralLum.Length];
         for (int y = 0; y < height; y++) {
             int rowR = 0, rowG = 0, rowB = 0, rowLum = 0;
             long rowV = 0;
@@ -99,7 +99,7 @@ internal static class PictureFilters {
                 // The weights sum to 256, so the shift keeps luminance in 0..255.
                 int lum = (r * 77 + g * 150 + b * 29) >> 8;
                 rowR += r; rowG += g; rowB += b; rowLum += lum; rowV += (long)lum * lum;
-                integrals[next + x + 1] = integrals[prev + x + 1] + rowLum;
+                integralLum[next + x + 1] = integralLum[prev + x + 1] + rowLum;
                 integralR[next + x + 1] = integralR[prev + x + 1] + rowR;
                 integralG[next + x + 1] = integralG[prev + x + 1] + rowG;
                 integralB[next + x + 1] = integralB[prev + x + 1] + rowB;
@@ -122,16 +122,16 @@ internal static class PictureFilters {
                     int qy0 = (q & 2) == 0 ? top : y, qy1 = (q & 2) == 0 ? y : bottom;
                     int a = qy0 * stride + qx0, b = qy0 * stride + qx1 + 1, c = (qy1 + 1) * stride + qx0, d = (qy1 + 1) * stride + qx1 + 1;
                     double area = (double)(qx1 - qx0 + 1) * (qy1 - qy0 + 1);
-                    double mean = (integrals[d] - integrals[b] - integrals[c] + integrals[a]) / area;
+                    double mean = (integralLum[d] - integralLum[b] - integralLum[c] + integralLum[a]) / area;
                     double variance = (integralV[d] - integralV[b] - integralV[c] + integralV[a]) / area - mean * mean;
                     if (variance < best) { best = variance; bx0 = qx0; by0 = qy0; bx1 = qx1; by1 = qy1; }
                 }
-                int bo = by0 * stride + bx0, bk = by0 * stride + bx1 + 1, de = (by1 + 1) * stride + bx0, df = (by1 + 1) * stride + bx1 + 1;
+                int topLeft = by0 * stride + bx0, topRight = by0 * stride + bx1 + 1, bottomLeft = (by1 + 1) * stride + bx0, bottomRight = (by1 + 1) * stride + bx1 + 1;
                 int count = (bx1 - bx0 + 1) * (by1 - by0 + 1);
                 int o = (y * width + x) * 3;
-                rgb[o + 0] = (byte)((integralR[df] - integralR[bk] - integralR[de] + integralR[bo]) / count);
-                rgb[o + 1] = (byte)((integralG[df] - integralG[bk] - integralG[de] + integralG[bo]) / count);
-                rgb[o + 2] = (byte)((integralB[df] - integralB[bk] - integralB[de] + integralB[bo]) / count);
+                rgb[o + 0] = (byte)((integralR[bottomRight] - integralR[topRight] - integralR[bottomLeft] + integralR[topLeft]) / count);
+                rgb[o + 1] = (byte)((integralG[bottomRight] - integralG[topRight] - integralG[bottomLeft] + integralG[topLeft]) / count);
+                rgb[o + 2] = (byte)((integralB[bottomRight] - integralB[topRight] - integralB[bottomLeft] + integralB[topLeft]) / count);
             }
         }
         // Grade and weave after the smoothing.
@@ -161,14 +161,14 @@ internal static class PictureFilters {
                 r = r * (1f - 0.18f * fade) + 34f * fade; g = g * (1f - 0.18f * fade) + 26f * fade; b = b * (1f - 0.18f * fade) + 14f * fade;
                 float factor = 1f;
                 if (weave > 0f) {
-                    float vertical2 = (float)Math.Sin(x * period);
+                    float horizontal = (float)Math.Sin(x * period);
                     int hash = x * 73856093 ^ y * 19349663;
                     // The hash depends only on the coordinates, so the grain is the same on every
                     // run; its low byte maps to −1..1.
-                    float horizontal = (uint)((hash ^ (hash >> 13)) * 0x5BD1E995 & 0xFF) / 127.5f - 1f;
+                    float grain = ((hash ^ (hash >> 13)) * 0x5BD1E995 & 0xFF) / 127.5f - 1f;
                     // Both terms together stay within ±1, so full-strength weave changes
                     // brightness by at most ±5%.
-                    factor *= 1f + weave * (0.6f * vertical2 * vertical + 0.4f * horizontal);
+                    factor *= 1f + weave * (0.6f * horizontal * vertical + 0.4f * grain);
                 }
                 rgb[i + 0] = Byte(r * factor);
                 rgb[i + 1] = Byte(g * factor);
