@@ -125,14 +125,14 @@ namespace CustomPaintings
 
             root.localPosition = new Vector3(0f, useMirror ? 0f : 2.2f,
                 2.4f);
-            Camera mirror = uiCamera != null ? uiCamera : Camera.main;
-            float verticalFov = mirror != null ? mirror.fieldOfView : 60f;
-            float aspect = mirror != null ? mirror.aspect : 16f / 9f;
-            float mirrorHeight = 2f * PageDistance *
+            Camera view = uiCamera != null ? uiCamera : Camera.main;
+            float verticalFov = view != null ? view.fieldOfView : 60f;
+            float aspect = view != null ? view.aspect : 16f / 9f;
+            float viewHeight = 2f * PageDistance *
                 Mathf.Tan(verticalFov * 0.5f * Mathf.Deg2Rad);
             float paperScale = Mathf.Min(
-                PaperScreenHeight * mirrorHeight / (PaperHeight / 2f),
-                PaperScreenWidth * mirrorHeight * aspect / (PaperWidth / 2f));
+                PaperScreenHeight * viewHeight / (PaperHeight / 2f),
+                PaperScreenWidth * viewHeight * aspect / (PaperWidth / 2f));
             root.localScale = Vector3.one * paperScale;
 
             holder.SetActive(true);
