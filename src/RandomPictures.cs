@@ -57,13 +57,12 @@ internal sealed class RandomPictures : MonoBehaviour {
         List<PaintingPicture> queue;
         if (waiting.TryGetValue(source, out queue)) { if (!queue.Contains(painting)) queue.Add(painting); return; }
         waiting[source] = new List<PaintingPicture> { painting };
-        string captured = source;
         ThreadPool.QueueUserWorkItem(delegate {
             List<string> result;
             // A failing read yields an empty listing, so the waiting paintings are still answered
             // and the source is not left marked as in flight.
-            try { result = PictureLibrary.Collect(captured); } catch (Exception) { result = new List<string>(); }
-            lock (finished) finished.Add(new KeyValuePair<string, List<string>>(captured, result));
+            try { result = PictureLibrary.Collect(source); } catch (Exception) { result = new List<string>(); }
+            lock (finished) finished.Add(new KeyValuePair<string, List<string>>(source, result));
         });
     }
 
@@ -101,13 +100,13 @@ internal sealed class RandomPictures : MonoBehaviour {
         if (PicturePicker.Instance != null && PicturePicker.Instance.IsOpen) return;
         // Unscaled time keeps slow motion from stretching intervals, and a full pause is already
         // caught above.
-        float now = Time.unscaledDeltaTime;
+        float delta = Time.unscaledDeltaTime;
         paintings.RemoveAll(delegate(PaintingPicture painting) { return painting == null; });
         if (!Plugin.ChangeAllPaintings) {
             foreach (PaintingPicture painting in paintings.ToArray()) {
                 if (painting.Interval <= 0) continue;
                 float accumulated; timers.TryGetValue(painting, out accumulated);
-                accumulated += now;
+                accumulated += delta;
                 // Interval is in minutes: 5 fires after 300 accumulated seconds, resets the clock
                 // and rescans that painting's source.
                 if (accumulated >= painting.Interval * 60f) { accumulated = 0f; Request(painting, true); }
@@ -117,7 +116,7 @@ internal sealed class RandomPictures : MonoBehaviour {
         }
         int interval = Plugin.RandomInterval;
         if (interval <= 0) return;
-        elapsed += now;
+        elapsed += delta;
         if (elapsed < interval * 60f) return;
         elapsed = 0f;
         // With all listings cleared, the first painting of each source starts one fresh read and
